@@ -77,7 +77,7 @@ internal class Module1
 	internal unsafe static extern void free(void* p0);
 
 	[STAThread]
-	internal static int main(string[] args)
+	internal static int Main(string[] args)
 	{
 		Application.EnableVisualStyles();
 		// This must run before any window is created; otherwise Windows Forms throws.
