@@ -15,39 +15,39 @@ internal class Module1
 
 	[DllImport("ADVAPI32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "RegSetValueExW")]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern int RegSetValueExW(HKEY__* p0, char* p1, uint p2, uint p3, byte* p4, uint p5);
+	internal unsafe static extern int RegSetValueExW(HKEY__* key, char* valueName, uint reserved, uint type, byte* data, uint size);
 
 	[DllImport("ADVAPI32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "RegCreateKeyW")]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern int RegCreateKeyW(HKEY__* p0, char* p1, HKEY__** p2);
+	internal unsafe static extern int RegCreateKeyW(HKEY__* key, char* subKey, HKEY__** result);
 
 	[DllImport("ADVAPI32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "RegCloseKey")]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern int RegCloseKey(HKEY__* p0);
+	internal unsafe static extern int RegCloseKey(HKEY__* key);
 
 	[DllImport("ADVAPI32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "RegDeleteKeyW")]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern int RegDeleteKeyW(HKEY__* p0, char* p1);
+	internal unsafe static extern int RegDeleteKeyW(HKEY__* key, char* subKey);
 
 	[DllImport("ADVAPI32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "RegOpenKeyExW")]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern int RegOpenKeyExW(HKEY__* p0, char* p1, uint p2, uint p3, HKEY__** p4);
+	internal unsafe static extern int RegOpenKeyExW(HKEY__* key, char* subKey, uint options, uint access, HKEY__** result);
 
 	[DllImport("MSVCR120.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "realloc")]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern void* realloc(void* p0, uint p1);
+	internal unsafe static extern void* realloc(void* block, uint size);
 
 	[DllImport("MSVCR120.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "calloc")]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern void* calloc(uint p0, uint p1);
+	internal unsafe static extern void* calloc(uint count, uint size);
 
 	[DllImport("MSVCR120.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "malloc")]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern void* malloc(uint p0);
+	internal unsafe static extern void* malloc(uint size);
 
 	[DllImport("MSVCR120.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "??2@YAPAXI@Z")]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern void* @new(uint p0);
+	internal unsafe static extern void* @new(uint size);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("vJoyInterface.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "GetvJoyVersion")]
@@ -58,23 +58,23 @@ internal class Module1
 	/// </summary>
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("vJoyInstall.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "#13")]
-	internal static extern void refresh_vjoy_specific(ushort p0);
+	internal static extern void refresh_vjoy_specific(ushort deviceId);
 
 	[DllImport("vJoyInterface.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "GetVJDStatus")]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern VjdStat GetVJDStatus(uint p0);
+	internal static extern VjdStat GetVJDStatus(uint deviceId);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("MSVCR120.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "memmove")]
-	internal unsafe static extern void* memmove(void* p0, void* p1, uint p2);
+	internal unsafe static extern void* memmove(void* destination, void* source, uint count);
 
 	[DllImport("MSVCR120.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "??3@YAXPAX@Z")]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern void @delete(void* p0);
+	internal unsafe static extern void @delete(void* block);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("MSVCR120.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "free")]
-	internal unsafe static extern void free(void* p0);
+	internal unsafe static extern void free(void* block);
 
 	[STAThread]
 	internal static int Main(string[] args)
