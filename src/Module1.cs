@@ -95,49 +95,25 @@ internal class Module1
 	{
 		// Buttons are capped at 128 and hat counts are clamped to 0..4, so a count byte written
 		// later always fits in a byte.
-		uint clampedButtons;
-		if (nButtons <= 128)
+		if (nButtons > 128)
 		{
-			clampedButtons = nButtons;
+			nButtons = 128u;
 		}
-		else
-		{
-			clampedButtons = 128u;
-		}
-		nButtons = clampedButtons;
 		if (nPovHatsCont < 0)
 		{
 			nPovHatsCont = 0;
 		}
-		else
+		else if (nPovHatsCont > 4)
 		{
-			int clampedCont;
-			if (nPovHatsCont <= 4)
-			{
-				clampedCont = nPovHatsCont;
-			}
-			else
-			{
-				clampedCont = 4;
-			}
-			nPovHatsCont = clampedCont;
+			nPovHatsCont = 4;
 		}
 		if (nPovHatsDir < 0)
 		{
 			nPovHatsDir = 0;
 		}
-		else
+		else if (nPovHatsDir > 4)
 		{
-			int clampedDir;
-			if (nPovHatsDir <= 4)
-			{
-				clampedDir = nPovHatsDir;
-			}
-			else
-			{
-				clampedDir = 4;
-			}
-			nPovHatsDir = clampedDir;
+			nPovHatsDir = 4;
 		}
 
 		// The buffer is zero-filled and 1023 bytes long; EmitByte and EmitShort compare the
@@ -309,7 +285,7 @@ internal class Module1
 			EmitByte(ref cursor, ref size, 1);
 		}
 		EmitByte(ref cursor, ref size, 192);
-		*data = (void*)start;
+		*data = start;
 		return size;
 	}
 
@@ -318,7 +294,7 @@ internal class Module1
 		// size is incremented before the check, so it counts the byte about to be written.
 		if (++size > 1023)
 		{
-			cursor = (byte*)realloc((void*)cursor, 2023u);
+			cursor = (byte*)realloc(cursor, 2023u);
 		}
 		*cursor = value;
 		cursor++;
@@ -331,7 +307,7 @@ internal class Module1
 		size += 2;
 		if (size > 1023)
 		{
-			cursor = (byte*)realloc((void*)cursor, 2023u);
+			cursor = (byte*)realloc(cursor, 2023u);
 		}
 		*(short*)cursor = value;
 		cursor += 2;
