@@ -265,12 +265,12 @@ internal class Module1
 		EmitByte(ref cursor, ref size, 1);
 		EmitByte(ref cursor, ref size, 41);
 		// Cannot truncate, because nButtons is at most 128 here.
-		byte b = (byte)nButtons;
-		EmitByte(ref cursor, ref size, b);
+		byte buttonCount = (byte)nButtons;
+		EmitByte(ref cursor, ref size, buttonCount);
 		EmitByte(ref cursor, ref size, 117);
 		EmitByte(ref cursor, ref size, 1);
 		EmitByte(ref cursor, ref size, 149);
-		EmitByte(ref cursor, ref size, b);
+		EmitByte(ref cursor, ref size, buttonCount);
 		EmitByte(ref cursor, ref size, 129);
 		EmitByte(ref cursor, ref size, 2);
 		// Pads the button bits up to 128, for example 100 buttons give 28. With exactly 128
